@@ -76,6 +76,14 @@ namespace AlgoGD25
         }
         public AlgoGd25AlgorithmSettings Parameters { get; set; }
 
+        // One bit per security register that the job's data targets, set by Validate; the lock
+        // checks read it through Parameters.Ref.
+        public byte OtpDataFlags { get; set; }
+
+        public bool HasResetPin { get; set; }
+
+        public bool Support4ByteAddressing { get; set; }
+
         public override void Init()
         {
             AdapterIds = CreateAdapterListFromAdapterString(AdapterListString);
@@ -133,12 +141,12 @@ namespace AlgoGD25
             // The order here is relied on: index 0 is ID check, 1 is read unique ID, 2 is clear
             // status register. ConstructOperationQueue addresses them by these indexes.
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters)); 
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));              // Read Unique ID can be used on V04
+            PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));              // Read Unique ID can be used on V04
             PreRegionOperations.Add(new ClearStatusRegister(FpgaApiV04, Parameters, 0));       
             // This is index 0 of the post operations. Every queue ends with it, whichever flow is
             // built.
-            PostRegionOperations.Add(new StatusRegister(FpgaApiV04, Parameters, 0));
-            EraseOperation = new AlgoGd25Erase(FpgaApiV04, Parameters);
+            PostRegionOperations.Add(new AlgoGd25LBxxx.AlgoGd25LBxxxStatusRegister(FpgaApiV04, Parameters, 0));
+            EraseOperation = new AlgoGD25xQxxE.AlgoGD25xQxxEErase(FpgaApiV04, Parameters);
         }
         //This method serializes a bunch of device information. It also collects information from any custom Register, etc.
         public override string CollectDeviceInfo()

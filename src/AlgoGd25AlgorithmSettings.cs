@@ -30,6 +30,8 @@ namespace AlgoGD25
 
         public int NumberOfSecurityRegisters { get; set; }
 
+        public bool Support4ByteAddressing { get; set; }
+
 
         #endregion
 

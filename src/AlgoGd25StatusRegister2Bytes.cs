@@ -1,8 +1,8 @@
 using AlgoApi;
-using AlgoBase;
+using AlgoDioBase;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
 using System.Numerics;
@@ -16,9 +16,9 @@ namespace AlgoGD25
     /// verify only compares them, and the default job reads them back into the properties.
     /// </summary>
     [Serializable()]
-    public class AlgoGd25StatusRegister2Bytes : AlbeRo.Viper.DriverInterface.Driver.IRun, IOperation
+    public class AlgoGd25StatusRegister2Bytes : DataIO.Viper.DriverInterface.Driver.IRun, IOperation
     {
-        static protected readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        static protected readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private IAlgoFpgaV04 _apiV04;
         private AlgoGd25AlgorithmSettings _parms;
         public bool Optional { get { return true; } }

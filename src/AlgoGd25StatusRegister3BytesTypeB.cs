@@ -1,8 +1,8 @@
 using AlgoApi;
-using AlgoBase;
+using AlgoDioBase;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
 using System.Numerics;
@@ -17,9 +17,9 @@ namespace AlgoGD25
     /// entries.
     /// </summary>
     [Serializable()]
-    public class AlgoGd25StatusRegister3BytesTypeB : AlbeRo.Viper.DriverInterface.Driver.IRun, IOperation
+    public class AlgoGd25StatusRegister3BytesTypeB : DataIO.Viper.DriverInterface.Driver.IRun, IOperation
     {
-        static protected readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        static protected readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private IAlgoFpgaV04 _apiV04;
         private AlgoGd25AlgorithmSettings _parms;
         public bool Optional { get { return true; } }

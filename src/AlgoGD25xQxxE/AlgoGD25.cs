@@ -9,7 +9,7 @@ using AlgoApi;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
 using DataIO.Logger;
-using AlgoBase;
+using AlgoDioBase;
 using AlgoFoundation;
 using ViperExceptions;
 
@@ -347,7 +347,7 @@ Status Register 2: S15 - S8
             EraseOperation = new AlgoGD25xQxxEErase(FpgaApiV04, Parameters);
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGD25xQxxE_CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
 
 
             // Post Programming Operation - 
@@ -378,11 +378,11 @@ Status Register 2: S15 - S8
         {
             // UniqueId is filled by ReadUniqueId, which is queued only for programming jobs. After
             // other jobs it holds whatever Parameters already had.
-            var asciiFid = new AsciiFid<string>(FpgaApiV04.CreateStringFromBuffer(String.Empty, Parameters.UniqueId));
+            var asciiFid = new DeviceSpecificDataSerialized<string>(FpgaApiV04.CreateStringFromBuffer(String.Empty, Parameters.UniqueId));
 
-            var devInfo = new DeviceInfo();
+            var devInfo = new StdDeviceDataSerialized();
 
-            return JsonConvert.SerializeObject(new Info<AsciiFid<string>, DeviceInfo>(asciiFid, devInfo));
+            return JsonConvert.SerializeObject(new DeviceSpecificDataSerialized<DeviceSpecificDataSerialized<string>, StdDeviceDataSerialized>(asciiFid, devInfo));
         }
 
     /// <summary>

@@ -6,9 +6,9 @@ using AlgoDioBase;
 using AlgoDioBase.StdOperations;
 using AlgoDioBase.Utils;
 using AlgoFoundation;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.LumenX.Utilities;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using ViperExceptions;
 
@@ -217,7 +217,7 @@ namespace AlgoGD25.AlgoGd2532C
             PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
 
             // Read Unique ID
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
             // Writes the status register defaults with bit 1 of the middle byte forced on, which
             // is S9, Quad Enable in the register notes. With the default 0x00 the middle byte
             // becomes 0x02. The quad read and quad program commands above transfer on 4 data
@@ -230,9 +230,9 @@ namespace AlgoGD25.AlgoGd2532C
 
         public override string CollectDeviceInfo()
         {
-            var uniqueId = new DeviceIdentGd2564C<string>(FpgaApiV04.CreateStringFromBuffer("", Parameters.UniqueId));
-            var dummy = new DeviceIdentGd25Info();
-            return JsonConvert.SerializeObject(new DeviceIdentGd25<DeviceIdentGd2564C<string>, DeviceIdentGd25Info>(uniqueId, dummy));
+            var uniqueId = new DeviceSpecificDataSerialized<string>(FpgaApiV04.CreateStringFromBuffer("", Parameters.UniqueId));
+            var dummy = new StdDeviceDataSerialized();
+            return JsonConvert.SerializeObject(new DeviceSpecificDataSerialized<DeviceSpecificDataSerialized<string>, StdDeviceDataSerialized>(uniqueId, dummy));
         }
           
         //This function tells FlashMaster the order in which the driver will perform operations.

@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
 
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 
 using AlgoApi;
 using AlgoFoundation;
@@ -21,7 +21,7 @@ namespace AlgoGD25.AlgoGd25B
     public class AlgoGd25BEnable4ByteAddressing : IRun, IOperation
     {
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 
         // ReSharper disable InconsistentNaming

@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
 
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 
 using AlgoApi;
 using AlgoFoundation;
@@ -19,7 +19,7 @@ namespace AlgoGD25.AlgoGd25B
     [Serializable]
     public class AlgoGd25BErase : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         // ReSharper disable once InconsistentNaming
         private uint _numberOfOtpPages;

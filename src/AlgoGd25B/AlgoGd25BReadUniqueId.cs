@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 
 using AlgoApi;
 using AlgoFoundation;
@@ -19,7 +19,7 @@ namespace AlgoGD25.AlgoGd25B
     [Serializable]
     public class AlgoGd25BReadUniqueId : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         // ReSharper disable InconsistentNaming
         private IAlgoFpgaV04 _apiV04;

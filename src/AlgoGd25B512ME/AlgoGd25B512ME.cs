@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using DorvaTix;
-using DorvaTix.StdOperations;
+using AlgoDioBase;
+using AlgoDioBase.StdOperations;
 using AlgoFoundation;
 using AlgoGD25.AlgoGd25B;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.LumenX.Utilities;
+using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using ViperExceptions;
 
@@ -214,7 +214,7 @@ namespace AlgoGD25.AlgoGd25B512ME
 			PreRegionOperations.Add(new AlgoGd25B512MECheckSecuritySettings(FpgaApiV04, Parameters));
 			PreRegionOperations.Add(new AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
 			PreRegionOperations.Add(new AlgoGd25BClearStatusRegister2Bytes(FpgaApiV04, Parameters, Gd25StatusRegisterDefault[0], Gd25StatusRegisterDefault[1], MaskOtpBits));
-			PreRegionOperations.Add(new AlgoGd25BClearConfigRegister(FpgaApiV04, Parameters, Gd25ConfigRegisterOtp));
+			PreRegionOperations.Add(new AlgoGd25LBxxx.AlgoGd25LBxxxClearConfigRegister(FpgaApiV04, Parameters, Gd25ConfigRegisterOtp));
 			PreRegionOperations.Add(new AlgoGd25ReadStatusRegister(FpgaApiV04, Parameters));
 			PreRegionOperations.Add(new AlgoGd25B512MEReadConfigurationRegister(FpgaApiV04, Parameters));
 

@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoGD25.AlgoGd25B512ME
@@ -14,7 +14,7 @@ namespace AlgoGD25.AlgoGd25B512ME
 		private bool _enabled = true;
 		private IAlgoFpgaV04 _apiV04;
 		private AlgoGd25AlgorithmSettings _parms;
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 		
 		public bool Optional => false;
 		

@@ -7,7 +7,7 @@ using AlgoDioBase;
 using System.Collections.Generic;
 using AlgoDioBase.StdOperations;
 using System.Collections.ObjectModel;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoGD25.AlgoGd25LB
@@ -157,7 +157,7 @@ namespace AlgoGD25.AlgoGd25LB
 
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
             // Only the mask of the second status register byte is passed here, while both default
             // bytes are passed. The post step at PostRegionOperations[0] receives the whole
             // default array.

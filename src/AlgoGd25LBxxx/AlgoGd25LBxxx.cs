@@ -5,11 +5,10 @@ using DataIO.Viper.DriverBase;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Logger;
 using AlgoApi;
-using AlgoBase;
+using AlgoDioBase;
 using AlgoFoundation;
-using AlgoGd25;
+using AlgoGD25;
 using ViperExceptions;
-using AlgoGd25.AlgoGd25;
 
 namespace AlgoGD25.AlgoGd25LBxxx
 {   

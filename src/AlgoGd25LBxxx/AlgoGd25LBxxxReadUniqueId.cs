@@ -1,5 +1,5 @@
 using AlgoApi;
-using AlgoBase;
+using AlgoDioBase;
 using AlgoDioBase;
 using AlgoFoundation;
 using DataIO.Viper.DriverInterface.Driver;

@@ -5,14 +5,13 @@ using DataIO.LumenX.Utilities;
 using Newtonsoft.Json;
 using DataIO.Logger;
 using AlgoApi;
-using AlgoBase;
+using AlgoDioBase;
 using AlgoFoundation;
 using AlgoDioBase.StdOperations;
 using DataIO.Viper.DriverInterface.Driver;
-using AlgoGd25;
+using AlgoGD25;
 using AlgoGD25.AlgoGd2532C;
 using ViperExceptions;
-using AlgoGd25.AlgoGd25;
 
 namespace AlgoGD25.AlgoGd25Lx
 {
@@ -201,7 +200,7 @@ namespace AlgoGD25.AlgoGd25Lx
          // security register protection check, 2 = unique ID read, 3 = status register clear.
          PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
          PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
-         PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+         PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
          // Whichever branch runs, exactly one clear operation goes in at index 3 and exactly one
          // post operation at index 0.
          if (StatusRegister3Enabled)
@@ -239,9 +238,9 @@ namespace AlgoGD25.AlgoGd25Lx
       {
          // UniqueId is filled by the ReadUniqueId operation; this throws if called before that
          // step has run.
-         var outerJson = new OuterJson<string>(FpgaApiV04!.CreateStringFromBuffer("", Parameters.UniqueId!));
-         var driverData = new DriverData();
-         var busData = new BusData<OuterJson<string>, DriverData>(outerJson, driverData);
+         var outerJson = new DeviceSpecificDataSerialized<string>(FpgaApiV04!.CreateStringFromBuffer("", Parameters.UniqueId!));
+         var driverData = new StdDeviceDataSerialized();
+         var busData = new DeviceSpecificDataSerialized<DeviceSpecificDataSerialized<string>, StdDeviceDataSerialized>(outerJson, driverData);
 
          return JsonConvert.SerializeObject(busData);
       }

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using AlgoBase;
+using AlgoDioBase;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
 using AlgoFoundation;
-using AlbeRo.LumenX.Utilities.Stats;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.LumenX.Utilities.Stats;
+using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using ViperExceptions;
 
@@ -158,7 +158,7 @@ namespace AlgoGD25.AlgoGd25Q
 
                 
 
-                PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+                PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
 
                 // The second status byte is the default with bit 1 forced on (S9, Quad Enable in
                 // the footnotes). The last argument, ~(1 << 2) = 0xFB, has every bit set except
@@ -388,7 +388,7 @@ namespace AlgoGD25.AlgoGd25Q
             }
         }
 
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
         public bool Validate(Collection<DriverValidationError> errors)
         {
             return false;
@@ -512,7 +512,7 @@ namespace AlgoGD25.AlgoGd25Q
                 protectRegisterBit <<= 1;
             }
         }
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
         public bool Validate(Collection<DriverValidationError> errors)
         {
             return false;

@@ -6,13 +6,13 @@ using System.Xml.Serialization;
 using Viper = ViperExceptions.ViperException;
 
 using AlgoApi;
-using AlgoBase.AlgoTypes;
-using AlgoBase.Algos;
+using AlgoDioBase.AlgoTypes;
+using AlgoDioBase.Algos;
 using AlgoDioBase;
 using AlgoDioBase.StdAlgorithms;
 using AlgoDioBase.StdOperations;
 using AlgoFoundation;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using Formatting = Newtonsoft.Json.Formatting;
 
@@ -236,7 +236,7 @@ namespace AlgoGD25.AlgoGd25R
 
             // Pre Region Operations
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
             // Passes SR1=0x00, SR2=0x02 and SR3=0x00 as the clear values, plus 0xC7 as the SR2
             // compare mask. The SR2 value matches the default byte 0x02.

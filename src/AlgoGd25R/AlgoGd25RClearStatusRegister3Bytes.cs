@@ -1,7 +1,7 @@
 using AlgoApi;
 using AlgoDioBase.StdAlgorithms;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
 using Viper = ViperExceptions.ViperException;
@@ -17,7 +17,7 @@ namespace AlgoGD25.AlgoGd25R
     public class AlgoGd25RClearStatusRegister3Bytes : IRun, IOperation
     {
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private IAlgoFpgaV04 _apiV04;
         private AlgoGd25AlgorithmSettings _parms;

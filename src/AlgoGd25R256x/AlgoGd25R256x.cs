@@ -6,7 +6,7 @@ namespace AlgoGD25.AlgoGd25R256x
     using System.Collections.ObjectModel;
     using System.Linq;
     using AlgoApi;
-    using AlgoBase;
+    using AlgoDioBase;
     using AlgoDioBase;
     using AlgoDioBase.StdOperations;
     using AlgoFoundation;
@@ -151,9 +151,9 @@ namespace AlgoGD25.AlgoGd25R256x
             // The order of these additions is fixed: ConstructOperationQueue picks them by index 0
             // to 3, so inserting or reordering here changes which step runs where.
             PreRegionOperations.Add(new AlgoGd25R256xIdCheckOperation(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new AlgoGD25.AlgoGd25R.AlgoGd25RClearStatusRegister3Bytes(FpgaApiV04, Parameters, statusRegisterMask:0, dummyBitMask:2, drvBitMask:0, chipId:199));
+            PreRegionOperations.Add(new AlgoGD25.AlgoGd25R.AlgoGd25RClearStatusRegister3Bytes(FpgaApiV04, Parameters, clearValue1:0, clearValue2:2, clearValue3:0, maskOtpBitsRegister2:199));
 
             PostRegionOperations.Add(new AlgoGd25StatusRegister3BytesTypeA(FpgaApiV04, Parameters));
             EraseOperation = new AlgoGd25EraseWithOtpSupport(FpgaApiV04, Parameters, unlockMask:0x08);

@@ -162,7 +162,7 @@ Status Register 2: S23 - S16
 
             // Create the start of sequence operations
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
     
             // The Type B clear takes no explicit register bytes, only 0xC7.
@@ -180,10 +180,10 @@ Status Register 2: S23 - S16
         public override string CollectDeviceInfo()
         {
            
-            var d1 = new noResetDeviceInfo<string>(FpgaApiV04.CreateStringFromBuffer("",Parameters.UniqueId));
-            var d2 = new noStatusRegister();
+            var d1 = new DeviceSpecificDataSerialized<string>(FpgaApiV04.CreateStringFromBuffer("",Parameters.UniqueId));
+            var d2 = new StdDeviceDataSerialized();
            
-            return JsonConvert.SerializeObject(new combineDeviceInfo<noResetDeviceInfo<string>, noStatusRegister>(d1,d2));
+            return JsonConvert.SerializeObject(new DeviceSpecificDataSerialized<DeviceSpecificDataSerialized<string>, StdDeviceDataSerialized>(d1,d2));
         }
 
         

@@ -230,7 +230,7 @@ Status Register 3: S23 - S16
             // register clear.
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
 
             if (StatusRegister3Enabled)
             {
@@ -261,10 +261,10 @@ Status Register 3: S23 - S16
             
             // Parameters.UniqueId is filled by ReadUniqueId. Before that operation runs, the
             // string reflects whatever the buffer holds.
-            var d1 = new noResetDeviceInfo<string>(FpgaApiV04.CreateStringFromBuffer("",Parameters.UniqueId));
-            var d2 = new noStatusRegister();
+            var d1 = new DeviceSpecificDataSerialized<string>(FpgaApiV04.CreateStringFromBuffer("",Parameters.UniqueId));
+            var d2 = new StdDeviceDataSerialized();
            
-            return JsonConvert.SerializeObject(new combineDeviceInfo<noResetDeviceInfo<string>, noStatusRegister>(d1,d2));
+            return JsonConvert.SerializeObject(new DeviceSpecificDataSerialized<DeviceSpecificDataSerialized<string>, StdDeviceDataSerialized>(d1,d2));
         }
 
 

@@ -11,11 +11,11 @@ using AlgoFoundation.v04;
 using AlgoFoundation.v04.HardResetWithTimer;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
-using AlgoGD25.AlgoGd25Fxxx;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Viper.DriverBase;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Viper.Logger;
+using AlgoGD25.AlgoGd25F;
+using DataIO.LumenX.Utilities;
+using DataIO.Viper.DriverBase;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
 using Newtonsoft.Json;
 using ViperExceptions;
 
@@ -131,7 +131,7 @@ namespace AlgoGD25.AlgoGd25F.AlgoGd25Fxxx
 
             PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
             PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
-            EraseOperation = new AlgoGd25FxxxEraseWithOtpSupport(FpgaApiV04, Parameters, NumberOfOtpRegionPages);
+            EraseOperation = new AlgoGd25B.AlgoGd25BErase(FpgaApiV04, Parameters, NumberOfOtpRegionPages);
 
             // The 0x0C read passes 8 as its last argument, while the 4-byte program commands pass
             // 0 there and add trailing arguments.
@@ -174,11 +174,11 @@ namespace AlgoGD25.AlgoGd25F.AlgoGd25Fxxx
 
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
 
-            PreRegionOperations.Add(new AlgoGd25FxxxEnable4ByteAddressing(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BEnable4ByteAddressing(FpgaApiV04, Parameters));
 
             PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
 
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
 
             // The third byte is written as 0x00, not the default 0x20. 0xC7 is passed through
             // unchanged.
