@@ -271,9 +271,9 @@ namespace AlgoGD25.AlgoGd25Lx
 
          if (type == ExecutionFlowType.Production)
          {
-            // Any JobProcessEnum value other than 0 is treated as ProgramVerify here, but the
-            // switch further down only enqueues for 1.
-            Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.ProgramVerify;
+            // Any JobProcessEnum value other than 0 is treated as Verify here, but the switch
+            // further down only enqueues for 1.
+            Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.Verify;
             queue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[0])
             );
             queue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[1])

@@ -293,6 +293,7 @@ namespace AlgoGD25.AlgoGd25F.AlgoGd25Fxxx
 
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
+            CheckForSecurityRegisterData(MemoryRanges);
             return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
         }
 
@@ -302,11 +303,12 @@ namespace AlgoGD25.AlgoGd25F.AlgoGd25Fxxx
             OtpDataFlags = 0x00;
             foreach (var memRange in currentRange)
             {
-                // Only region index 1 sets bit 0x01. Several matching ranges set the same bit, so
-                // the result is the same as for one.
-                if (memRange.MemoryRegionIndex == 1)
+                // Regions 1 to 3 set 0x08, 0x10 and 0x20, the lock bits that the protection check
+                // tests. Several matching ranges set the same bit, so the result is the same as for
+                // one.
+                if (memRange.MemoryRegionIndex is >= 1 and <= 3)
                 {
-                    OtpDataFlags = (byte)(OtpDataFlags | 0x01);
+                    OtpDataFlags = (byte)(OtpDataFlags | (0x08 << (memRange.MemoryRegionIndex - 1)));
                 }
             }
             BaseAlgo.Logger.Info($" Info Row Flag = 0x{OtpDataFlags:X2}");
