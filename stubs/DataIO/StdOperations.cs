@@ -128,7 +128,7 @@ namespace AlgoDioBase.StdOperations
             for (long offset = 0; offset < Size; offset += ReadChunk)
             {
                 byte[] data = ReadPart(_blankCheckCommand, offset, (int)Math.Min(ReadChunk, Size - offset));
-                int first = Array.FindIndex(data, b => b != _settings.BlankState);
+                int first = data.AsSpan().IndexOfAnyExcept(_settings.BlankState);
                 if (first >= 0)
                     throw new ViperException(ErrorCodes.EraseFail,
                         $"{Name} is not blank at 0x{BaseAddress + offset + first:X}: 0x{data[first]:X2}");
