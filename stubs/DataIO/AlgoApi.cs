@@ -11,38 +11,18 @@ namespace AlgoApi
     /// </summary>
     public class SQspiCommandParameters
     {
-        public string Name { get; }
         public byte Command { get; }
-        public uint CommandBusWidth { get; }
-        public uint AddressBusWidth { get; }
-        public uint DataBusWidth { get; }
         public uint AddressBytes { get; }
-        public uint AddressMode { get; }
-        public uint DummyCycles { get; }
-        public uint StatusCommand { get; }
         public uint WriteEnableCommand { get; }
-        public uint BusyMask { get; }
-        public uint BusyValue { get; }
-        public uint PollMask { get; }
 
         public SQspiCommandParameters(string name, uint command, uint commandBusWidth = 1, uint addressBusWidth = 1,
             uint dataBusWidth = 1, uint addressBytes = 0, uint addressMode = 0, uint dummyCycles = 0,
             uint statusCommand = 0, uint writeEnableCommand = 0, uint busyMask = 0, uint busyValue = 0,
             uint pollMask = 0)
         {
-            Name = name;
             Command = (byte)command;
-            CommandBusWidth = commandBusWidth;
-            AddressBusWidth = addressBusWidth;
-            DataBusWidth = dataBusWidth;
             AddressBytes = addressBytes;
-            AddressMode = addressMode;
-            DummyCycles = dummyCycles;
-            StatusCommand = statusCommand;
             WriteEnableCommand = writeEnableCommand;
-            BusyMask = busyMask;
-            BusyValue = busyValue;
-            PollMask = pollMask;
         }
     }
 

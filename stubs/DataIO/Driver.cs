@@ -152,18 +152,9 @@ namespace DataIO.Viper.DriverInterface.Driver
     [AttributeUsage(AttributeTargets.Property)]
     public class ConfigurableAttribute : Attribute
     {
-        public string DisplayName { get; }
-        public ConfigurationAccess Access { get; }
-        public string Description { get; }
-        public ConfigurationPresentation Presentation { get; }
-
         public ConfigurableAttribute(string displayName, ConfigurationAccess access = ConfigurationAccess.All,
             string description = "", ConfigurationPresentation presentation = ConfigurationPresentation.TextBox)
         {
-            DisplayName = displayName;
-            Access = access;
-            Description = description;
-            Presentation = presentation;
         }
     }
 }

@@ -53,11 +53,8 @@ namespace AlgoFoundation
 
     public class AlgoVersioning
     {
-        public string ApiVersion { get; }
-
         public AlgoVersioning(string apiVersion)
         {
-            ApiVersion = apiVersion;
         }
     }
 

@@ -25,11 +25,11 @@ namespace AlgoApi
         /// <summary>Bytes in the main array.</summary>
         public long ArraySize { get; }
 
-        /// <summary>Status register 2 bits that, once set, stay set (the security register lock bits).</summary>
-        public byte LockBits { get; set; } = 0x3C;
+        /// <summary>Status register 2 bits that, once set, stay set: the security register lock bits.</summary>
+        private const byte LockBits = 0x3C;
 
         /// <summary>The status register 2 lock bit of the security register in each 4 KB slot from address 0.</summary>
-        public byte[] SecurityRegisterLockBits { get; set; } = { 0x04, 0x08, 0x10, 0x20 };
+        private static readonly byte[] SecurityRegisterLockBits = { 0x04, 0x08, 0x10, 0x20 };
 
         /// <summary>Non-volatile configuration register, addresses 1 to 7. Address 2 bit 0 locks the security registers; address 4 bit 2 clear turns on WPS.</summary>
         public byte[] NonVolatileConfig { get; } = { 0xFF, 0xFE, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };

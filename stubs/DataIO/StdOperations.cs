@@ -95,7 +95,6 @@ namespace AlgoDioBase.StdOperations
 
         public string Name { get; }
         public long NumberOfPages { get; }
-        public IDictionary<string, string> Properties { get; }
 
         /// <summary>The byte address of the region's first page on the part.</summary>
         public long BaseAddress { get; protected set; }
@@ -114,7 +113,6 @@ namespace AlgoDioBase.StdOperations
         {
             Name = name;
             NumberOfPages = numberOfPages;
-            Properties = properties;
             _api = api;
             _settings = settings;
             _blankCheckCommand = readCommand;
