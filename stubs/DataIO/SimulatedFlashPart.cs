@@ -133,9 +133,6 @@ namespace AlgoApi
                 case 0x06:
                     _status1 |= WriteEnableBit;
                     return null;
-                case 0x04:
-                    _status1 &= unchecked((byte)~WriteEnableBit);
-                    return null;
                 case 0x66:
                     _resetEnabled = true;
                     return null;
@@ -207,8 +204,6 @@ namespace AlgoApi
             _status1 &= unchecked((byte)~WriteEnableBit);
             switch (opcode)
             {
-                case 0x20:
-                case 0x52:
                 case 0xD8:
                 case 0xDC:
                     if (_blocksLocked)
