@@ -53,6 +53,11 @@ namespace DataIO.Viper.Host
                 if (!operations.Aggregate(false, (found, operation) => Configure(operation, setting.Key, setting.Value) || found))
                     result.ValidationErrors.Add(new DriverValidationError(0, $"No operation has the setting {setting.Key}"));
             }
+            foreach (int index in ranges.Select(range => range.MemoryRegionIndex).Distinct())
+            {
+                if (index < 0 || index >= driver.MemoryRegions.Count)
+                    result.ValidationErrors.Add(new DriverValidationError(0, $"The driver has no region {index}"));
+            }
 
             Collection<DriverValidationError> errors = result.ValidationErrors;
             if (!driver.Validate(ref errors) || errors.Count > 0)
