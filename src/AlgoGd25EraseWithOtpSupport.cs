@@ -11,8 +11,8 @@ namespace AlgoGD25
 {
     /// <summary>
     /// Erases the user array in 64 KB blocks, then each security register at 0x1000, 0x2000 and
-    /// 0x3000 whose lock bit in status register 2 is clear. Register n is tested against the
-    /// unlock mask shifted left n times.
+    /// 0x3000 whose lock bit in status register 2 is clear. Register 1 is tested against the
+    /// unlock mask itself, and each next register against the mask shifted left once more.
     /// </summary>
     [Serializable]
     public class AlgoGd25EraseWithOtpSupport : IRun, IOperation

@@ -282,7 +282,7 @@ namespace AlgoGD25.AlgoGd25Lx
             if (Parameters.JobOperation == JobOperation.Program)
             {
                // The unique ID read and the status register clear run only for Program; with
-               // ProgramVerify the device registers are not changed before verifying.
+               // Verify the device registers are not changed before verifying.
                queue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[2])
                );
                queue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[3])

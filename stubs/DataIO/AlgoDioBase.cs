@@ -119,19 +119,11 @@ namespace AlgoDioBase
         public List<IRun> PostRegionOperations { get; } = new List<IRun>();
         public List<IRun> PostRegionOperationsSet2 { get; } = new List<IRun>();
 
-        public virtual void Init()
-        {
-        }
+        public abstract void Init();
 
-        public virtual bool Validate(ref Collection<DriverValidationError> errors)
-        {
-            return true;
-        }
+        public abstract bool Validate(ref Collection<DriverValidationError> errors);
 
-        public virtual string CollectDeviceInfo()
-        {
-            return "{}";
-        }
+        public abstract string CollectDeviceInfo();
 
         /// <summary>One id from the four values; it differs when any of them differs.</summary>
         public ulong CalculateDriverId(uint deviceId, uint version, uint algoTypeVersion, uint algoFlavor)

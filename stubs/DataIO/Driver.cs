@@ -8,22 +8,13 @@ namespace DataIO.Viper.DriverInterface.Driver
 {
     public interface IOperation
     {
-        bool Optional { get; }
         string Name { get; }
-        bool ModifiesDevice { get; }
-        bool RunSerial { get; }
-        bool Enabled { get; set; }
         bool Validate(Collection<DriverValidationError> errors);
-        bool Test(Collection<DriverValidationError> errors);
     }
 
     public interface IRun : IOperation
     {
         void Run();
-        byte[] GetData(byte[] dat);
-        byte[] PutData(byte[] dat);
-        string Get(string msg);
-        string Put(string cmd);
     }
 
     public interface IDriverOperationQueue

@@ -24,18 +24,9 @@ namespace AlgoDioBase.StdOperations
             Settings = settings;
         }
 
-        public bool Optional => false;
         public abstract string Name { get; }
-        public bool ModifiesDevice => false;
-        public bool RunSerial => false;
-        public bool Enabled { get; set; } = true;
         public abstract void Run();
         public bool Validate(Collection<DriverValidationError> errors) => false;
-        public bool Test(Collection<DriverValidationError> errors) => false;
-        public byte[] GetData(byte[] dat) => null;
-        public byte[] PutData(byte[] dat) => null;
-        public string Get(string msg) => null;
-        public string Put(string cmd) => null;
     }
 
     /// <summary>Reads the JEDEC ID (0x9F) and fails the job unless it equals ChipId.</summary>
@@ -65,7 +56,7 @@ namespace AlgoDioBase.StdOperations
 
         public override string Name => "Power Up";
 
-        public override void Run() => (Api as AlgoFpgaApiv04)?.Part.PowerUp();
+        public override void Run() => ((AlgoFpgaApiv04)Api).Part.PowerUp();
     }
 
     public class PowerDownOperation : StdOperation
@@ -76,7 +67,7 @@ namespace AlgoDioBase.StdOperations
 
         public override string Name => "Power Down";
 
-        public override void Run() => (Api as AlgoFpgaApiv04)?.Part.PowerDown();
+        public override void Run() => ((AlgoFpgaApiv04)Api).Part.PowerDown();
     }
 
     /// <summary>
@@ -188,14 +179,7 @@ namespace AlgoDioBase.StdOperations
 
         public static uint Crc32(byte[] data)
         {
-            uint crc = 0xFFFFFFFF;
-            foreach (byte b in data)
-            {
-                crc ^= b;
-                for (int bit = 0; bit < 8; bit++)
-                    crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1));
-            }
-            return ~crc;
+            return System.IO.Hashing.Crc32.HashToUInt32(data);
         }
 
         private byte[] ReadPart(SQspiCommandParameters command, long offset, int length)
