@@ -158,10 +158,10 @@ namespace AlgoGD25.AlgoGd25LB
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
-            // Only the mask of the second status register byte is passed here, while both default
-            // bytes are passed. The post step at PostRegionOperations[0] receives the whole
-            // default array.
-            PreRegionOperations.Add(new AlgoGd25ClearStatusRegister2Bytes(FpgaApiV04, Parameters, Parameters.Gd25StatusRegisterDefault[0], Parameters.Gd25StatusRegisterDefault[1], Parameters.Gd25StatusRegisterMask[1]));
+            // Both default bytes are passed, and the clear ignores the one-time lock bits S11-S13
+            // (0xC7) that cannot be cleared. The post step at PostRegionOperations[0] receives the
+            // whole default array.
+            PreRegionOperations.Add(new AlgoGd25ClearStatusRegister2Bytes(FpgaApiV04, Parameters, Parameters.Gd25StatusRegisterDefault[0], Parameters.Gd25StatusRegisterDefault[1], 0xC7));
 
             // Post Erase/Blankcheck operations
 

@@ -185,9 +185,9 @@ namespace AlgoApi
                     Program(_array, at, data);
                     return null;
                 case 0x42:
-                    if (SecurityRegisterLocked(at))
-                        return $"Program refused at 0x{at:X}: security register locked";
-                    Program(_securityRegisters, at, data);
+                    // A locked security register ignores the command and reports nothing.
+                    if (!SecurityRegisterLocked(at))
+                        Program(_securityRegisters, at, data);
                     return null;
                 default:
                     return $"Unknown write opcode 0x{opcode:X2}";
@@ -213,9 +213,8 @@ namespace AlgoApi
                     Clear(_array, at, size);
                     return null;
                 case 0x44:
-                    if (SecurityRegisterLocked(at))
-                        return $"Erase refused at 0x{at:X}: security register locked";
-                    Clear(_securityRegisters, at, size);
+                    if (!SecurityRegisterLocked(at))
+                        Clear(_securityRegisters, at, size);
                     return null;
                 default:
                     return $"Unknown erase opcode 0x{opcode:X2}";

@@ -136,6 +136,22 @@ namespace AlgoGD25.Tests
         }
 
         [Theory]
+        [InlineData("AlgoGd25LB", "0x0A")]
+        [InlineData("AlgoGd25Q", "0x04")]
+        public void FlashOnlyJobPassesOnAPartWhoseSecurityRegistersAreLocked(string name, string statusRegister2)
+        {
+            DriverCase driver = Jobs.Cases[name];
+            SimulatedFlashPart part = Jobs.Part(name);
+            part.StatusRegister2 = driver.LockBit;
+            List<MemoryRange> flash = Jobs.Data(driver).Take(1).ToList();
+
+            JobResult result = Jobs.Run(name, part, driver.Program, 0, 4, flash, new Dictionary<string, string> { ["StatusReg2"] = statusRegister2 });
+
+            Assert.True(result.Passed, string.Join("\n", result.Steps));
+            Assert.Equal(flash[0].Data, Jobs.ReadFlash(part, 0x180, flash[0].Data.Length));
+        }
+
+        [Theory]
         [InlineData("AlgoGd25Q")]
         [InlineData("AlgoGd25R256x")]
         public void JobStopsOnAPartWithAnotherId(string name)
