@@ -53,7 +53,8 @@ namespace DataIO.Viper.Host
                 if (!operations.Aggregate(false, (found, operation) => Configure(operation, setting.Key, setting.Value) || found))
                     result.ValidationErrors.Add(new DriverValidationError(0, $"No operation has the setting {setting.Key}"));
             }
-            foreach (int index in ranges.Select(range => range.MemoryRegionIndex).Distinct())
+            int[] regions = ranges.Select(range => range.MemoryRegionIndex).Distinct().OrderBy(index => index).ToArray();
+            foreach (int index in regions)
             {
                 if (index < 0 || index >= driver.MemoryRegions.Count)
                     result.ValidationErrors.Add(new DriverValidationError(0, $"The driver has no region {index}"));
@@ -69,7 +70,6 @@ namespace DataIO.Viper.Host
 
             try
             {
-                int[] regions = ranges.Select(range => range.MemoryRegionIndex).Distinct().OrderBy(index => index).ToArray();
                 List<DriverOperation> steps = ((IDriverOperationQueue)driver).ConstructOperationQueue(flow, regions).ToList();
                 driver.PowerUp.Run();
                 try
