@@ -24,15 +24,7 @@ namespace AlgoGD25
         private readonly uint _numberOfOtpPages;
         private readonly byte _unlockMask;
 
-        public bool Optional => false;
-
         public string Name => "GigaDevice Erase Operation";
-
-        public bool ModifiesDevice => true;
-
-        public bool RunSerial => false;
-
-        public bool Enabled { get; set; }
 
         /// <summary>
         /// The default size erases a whole 4 KB register slot; unlockMask is the lock bit of the
@@ -44,7 +36,6 @@ namespace AlgoGD25
             _parms = parms;
             _numberOfOtpPages = numberOfOtpPages;
             _unlockMask = unlockMask;
-            Enabled = true;
         }
 
         public void Run()
@@ -94,31 +85,6 @@ namespace AlgoGD25
         public bool Validate(Collection<DriverValidationError> errors)
         {
             return false;
-        }
-
-        public virtual bool Test(Collection<DriverValidationError> errors)
-        {
-            return false;
-        }
-
-        public byte[] GetData(byte[] dat)
-        {
-            return null;
-        }
-
-        public byte[] PutData(byte[] dat)
-        {
-            return null;
-        }
-
-        public string Get(string msg)
-        {
-            return null;
-        }
-
-        public string Put(string cmd)
-        {
-            return null;
         }
     }
 }

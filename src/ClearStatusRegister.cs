@@ -23,22 +23,13 @@ namespace AlgoGD25
         private readonly StdSpiAlgorithmSettings _parms;
         private readonly byte _clearValue;
 
-        public bool Optional => true;
-
         public string Name => "Clear Status Register";
-
-        public bool ModifiesDevice => true;
-
-        public bool RunSerial => false;
-
-        public bool Enabled { get; set; }
 
         public ClearStatusRegister(IAlgoApi api, StdSpiAlgorithmSettings parms, byte clearValue = 0)
         {
             _api = api;
             _parms = parms;
             _clearValue = clearValue;
-            Enabled = true;
         }
 
         public void Run()
@@ -64,31 +55,6 @@ namespace AlgoGD25
         public bool Validate(Collection<DriverValidationError> errors)
         {
             return false;
-        }
-
-        public virtual bool Test(Collection<DriverValidationError> errors)
-        {
-            return false;
-        }
-
-        public byte[] GetData(byte[] dat)
-        {
-            return null;
-        }
-
-        public byte[] PutData(byte[] dat)
-        {
-            return null;
-        }
-
-        public string Get(string msg)
-        {
-            return null;
-        }
-
-        public string Put(string cmd)
-        {
-            return null;
         }
     }
 }

@@ -23,21 +23,12 @@ namespace AlgoGD25.AlgoGd25B512ME
         private readonly IAlgoFpgaV04 _api;
         private readonly AlgoGd25AlgorithmSettings _parms;
 
-        public bool Optional => true;
-
         public string Name => "Verify Status Register";
-
-        public bool ModifiesDevice => false;
-
-        public bool RunSerial => false;
-
-        public bool Enabled { get; set; }
 
         public AlgoGd25ReadStatusRegister(IAlgoFpgaV04 api, AlgoGd25AlgorithmSettings parms)
         {
             _api = api;
             _parms = parms;
-            Enabled = true;
         }
 
         public void Run()
@@ -55,11 +46,5 @@ namespace AlgoGD25.AlgoGd25B512ME
         }
 
         public bool Validate(Collection<DriverValidationError> errors) { return false; }
-        public virtual bool Test(Collection<DriverValidationError> errors) { return false; }
-
-        public byte[]? GetData(byte[] dat) { return null; }
-        public byte[]? PutData(byte[] dat) { return null; }
-        public string? Get(string msg) { return null; }
-        public string? Put(string cmd) { return null; }
     }
 }
