@@ -1,5 +1,5 @@
 // Stand-in for the programmer host's job executor: it does the host's part for one driver and one
-// part, in the order the host calls a driver (see shared/DESIGN.md, "The runner").
+// part, in the order the host calls a driver.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

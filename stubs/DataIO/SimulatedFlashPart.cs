@@ -1,5 +1,5 @@
 // Stand-in for the part and the programmer hardware: a plain model of a GD25 SPI NOR flash that
-// answers, from its own state, the commands in shared/opcodes.md.
+// answers, from its own state, the SPI commands that the drivers send.
 using System;
 using System.Collections.Generic;
 
