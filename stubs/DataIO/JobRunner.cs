@@ -96,14 +96,14 @@ namespace DataIO.Viper.Host
 
         private static void RunStep(BaseAlgo driver, DriverOperation step, bool eraseFollows, JobResult result)
         {
+            string meaning = Meanings[(int)step.OperationType];
             if (step.Operation != null)
             {
                 // The host runs a queued operation whether or not its Enabled is set.
                 ((IRun)step.Operation).Run();
-                result.Steps.Add($"{Meanings[(int)step.OperationType]}: {step.Operation.Name} - ok");
+                result.Steps.Add($"{meaning}: {step.Operation.Name} - ok");
                 return;
             }
-            string meaning = Meanings[(int)step.OperationType];
             foreach (int index in step.RegionIds ?? new int[0])
             {
                 FlashOperationCrc32 region = driver.MemoryRegions[index];
