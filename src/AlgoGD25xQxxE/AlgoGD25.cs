@@ -511,8 +511,8 @@ Status Register 2: S15 - S8
           // registers in the order they were added.
           if (currentMemoryRange.MemoryRegionIndex == 0x01)
           {
-            // In 4-byte mode the flags match the lock bits 0x10 and 0x20 that the protection check
-            // and the erase test. SR3 is 0x30, which sets both of those bits.
+            // In 4-byte mode the flags match the lock bits 0x10, 0x20 and 0x40 that the protection
+            // check and the erase test.
             OtpDataFlags |= (byte)(SecurityRegisterOffset.SR1);
           }
           if (currentMemoryRange.MemoryRegionIndex == 0x02)
@@ -521,7 +521,7 @@ Status Register 2: S15 - S8
           }
           if (currentMemoryRange.MemoryRegionIndex == 0x03)
           {
-            OtpDataFlags |= (byte)(SecurityRegisterOffset.SR3);
+            OtpDataFlags |= 0x40;
           }
         }
         else

@@ -4,6 +4,9 @@ using AlgoDioBase;
 using AlgoFoundation;
 using AlgoGD25.AlgoGd25B;
 using AlgoGD25.AlgoGd25LBxxx;
+using AlgoGD25.AlgoGd25R;
+using AlgoGD25.AlgoGD25xQxxE;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using Xunit;
 
@@ -183,6 +186,24 @@ namespace AlgoGD25.Tests
             driver.Parameters.JobOperation = JobOperation.Read;
             register.Run();
             Assert.Equal(0x40, register.StatusReg3);
+        }
+        [Fact]
+        public void XQxxEFourByteProtectionCheckTestsTheLockBitOfTheThirdSecurityRegister()
+        {
+            SimulatedFlashPart part = Jobs.Part("AlgoGD25xQxxE");
+            var driver = (AlgoGD25.AlgoGD25xQxxE.AlgoGD25xQxxE)Jobs.Driver("AlgoGD25xQxxE");
+            driver.Support4ByteAddressing = true;
+            driver.NumberOfSecurityRegisters = 3;
+            driver.Gd25SecurityRegisterOffset = new byte[] { 0x00, 0x10, 0x20 };
+            driver.FpgaApi = new AlgoFpgaApiv04(part);
+            driver.Init();
+            driver.CheckForSecurityRegisterData(new[] { new MemoryRange { MemoryRegionIndex = 3 } });
+            var check = new AlgoGD25xQxxE_CheckSecurityRegisterProtection(driver.FpgaApiV04, driver.Parameters);
+
+            part.StatusRegister2 = 0x10;
+            check.Run();
+            part.StatusRegister2 = 0x40;
+            Assert.Equal(ErrorCodes.ProductionProcessInvalidInput, Assert.Throws<ViperException>(check.Run).ErrorCode);
         }
     }
 }
