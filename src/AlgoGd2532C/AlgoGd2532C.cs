@@ -223,7 +223,7 @@ namespace AlgoGD25.AlgoGd2532C
             // becomes 0x02. The quad read and quad program commands above transfer on 4 data
             // lines.
             PreRegionOperations.Add(new AlgoGd25ClearStatusRegister3BytesTypeA(FpgaApiV04, Parameters, Parameters.Gd25StatusRegisterDefault[0],
-                (byte)(Parameters.Gd25StatusRegisterDefault[1] | (1<<1)), 0, 199));
+                (byte)(Parameters.Gd25StatusRegisterDefault[1] | (1<<1)), Parameters.Gd25StatusRegisterDefault[2], 199));
             PostRegionOperations.Add(new AlgoGd25StatusRegister3BytesTypeA(FpgaApiV04, Parameters));
             EraseOperation = new AlgoGd25EraseWithOtpSupport(FpgaApiV04, Parameters, 4);
         }

@@ -207,7 +207,7 @@ namespace AlgoGD25.AlgoGd25Lx
          {
             PreRegionOperations.Add(new AlgoGd25ClearStatusRegister3BytesTypeA(FpgaApiV04, Parameters,
                Parameters.Gd25StatusRegisterDefault![0], (byte)(Parameters.Gd25StatusRegisterDefault[1] | 0x02),
-               (byte)0x00, 0xC7));
+               Parameters.Gd25StatusRegisterDefault[2], 0xC7));
 
             PostRegionOperations.Add(new AlgoGd25StatusRegister3BytesTypeA(FpgaApiV04, Parameters));
          }

@@ -238,9 +238,9 @@ namespace AlgoGD25.AlgoGd25R
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
-            // Passes SR1=0x00, SR2=0x02 and SR3=0x00 as the clear values, plus 0xC7 as the SR2
-            // compare mask. The SR2 value matches the default byte 0x02.
-            PreRegionOperations.Add(new AlgoGd25RClearStatusRegister3Bytes(FpgaApiV04, Parameters, 0x00, 0x02, 0x00, 0xC7));
+            // Passes SR1=0x00, SR2=0x02 and the SR3 default 0x40 as the clear values, plus 0xC7 as
+            // the SR2 compare mask. The SR2 value matches the default byte 0x02.
+            PreRegionOperations.Add(new AlgoGd25RClearStatusRegister3Bytes(FpgaApiV04, Parameters, 0x00, 0x02, Parameters.Gd25StatusRegisterDefault[2], 0xC7));
 
             // Post Region Operations
             PostRegionOperations.Add(new AlgoGd25StatusRegister3BytesTypeA(FpgaApiV04, Parameters));

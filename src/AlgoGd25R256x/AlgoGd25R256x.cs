@@ -153,7 +153,7 @@ namespace AlgoGD25.AlgoGd25R256x
             PreRegionOperations.Add(new AlgoGd25R256xIdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoGd25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new AlgoGD25.AlgoGd25R.AlgoGd25RClearStatusRegister3Bytes(FpgaApiV04, Parameters, clearValue1:0, clearValue2:2, clearValue3:0, maskOtpBitsRegister2:199));
+            PreRegionOperations.Add(new AlgoGD25.AlgoGd25R.AlgoGd25RClearStatusRegister3Bytes(FpgaApiV04, Parameters, clearValue1:0, clearValue2:2, clearValue3:Parameters.Gd25StatusRegisterDefault[2], maskOtpBitsRegister2:199));
 
             PostRegionOperations.Add(new AlgoGd25StatusRegister3BytesTypeA(FpgaApiV04, Parameters));
             EraseOperation = new AlgoGd25EraseWithOtpSupport(FpgaApiV04, Parameters, unlockMask:0x08);

@@ -205,5 +205,21 @@ namespace AlgoGD25.Tests
             part.StatusRegister2 = 0x40;
             Assert.Equal(ErrorCodes.ProductionProcessInvalidInput, Assert.Throws<ViperException>(check.Run).ErrorCode);
         }
+
+        [Theory]
+        [InlineData("AlgoGd2532C", 3, 0x20)]
+        [InlineData("AlgoGd25Fxxx", 4, 0x20)]
+        [InlineData("AlgoGd25R", 3, 0x40)]
+        [InlineData("AlgoGd25R256x", 3, 0x20)]
+        public void StatusRegisterClearLeavesStatusRegister3AtItsDefault(string name, int index, byte statusRegister3)
+        {
+            SimulatedFlashPart part = Jobs.Part(name);
+            part.StatusRegister3 = statusRegister3;
+            var (driver, _) = Setup(name, part);
+
+            driver.PreRegionOperations[index].Run();
+
+            Assert.Equal(statusRegister3, part.StatusRegister3);
+        }
     }
 }

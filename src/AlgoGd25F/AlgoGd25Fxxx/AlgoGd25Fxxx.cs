@@ -180,12 +180,11 @@ namespace AlgoGD25.AlgoGd25F.AlgoGd25Fxxx
 
             PreRegionOperations.Add(new AlgoGd25B.AlgoGd25BReadUniqueId(FpgaApiV04, Parameters));
 
-            // The third byte is written as 0x00, not the default 0x20. 0xC7 is passed through
-            // unchanged.
+            // The third byte is written as its default 0x20. 0xC7 is passed through unchanged.
             PreRegionOperations.Add(new AlgoGd25ClearStatusRegister3BytesTypeA(FpgaApiV04, Parameters,
               (byte)Gd25StatusRegisterDefault[0],
               (byte)(Parameters.Gd25StatusRegisterDefault[1] | 0x02),
-              0x00,
+              Parameters.Gd25StatusRegisterDefault[2],
               0xC7));
 
             PostRegionOperations.Add(new AlgoGd25StatusRegister3BytesTypeA(FpgaApiV04, Parameters));
