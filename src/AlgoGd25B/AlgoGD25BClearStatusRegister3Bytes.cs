@@ -31,9 +31,9 @@ namespace AlgoGD25.AlgoGd25B
         private byte _clearValue2;
         private byte _clearValue3;
         /// <summary>
-        /// Static, so every instance shares the OTP mask that was last passed to any constructor.
+        /// The OTP mask passed to this instance's constructor.
         /// </summary>
-        private static byte _maskOtpBitsRegister2;
+        private byte _maskOtpBitsRegister2;
 
         // ReSharper restore InconsistentNaming
 

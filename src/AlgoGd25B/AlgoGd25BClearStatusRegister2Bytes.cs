@@ -29,10 +29,9 @@ namespace AlgoGD25.AlgoGd25B
         private byte _clearValue1;
         private byte _clearValue2;
         /// <summary>
-        /// Static, so the mask passed to the most recent constructor applies to every instance of
-        /// this class, not just the one that set it.
+        /// The mask passed to this instance's constructor.
         /// </summary>
-        private static byte _maskOtpBitsRegister2;
+        private byte _maskOtpBitsRegister2;
 
         // ReSharper restore InconsistentNaming
 

@@ -25,10 +25,9 @@ namespace AlgoGD25.AlgoGd25R
         private byte _clearValue2;
         private byte _clearValue3;
         /// <summary>
-        /// This field is static, so every instance shares it and the most recently built instance
-        /// sets the SR2 mask for all of them.
+        /// The SR2 mask passed to this instance's constructor.
         /// </summary>
-        private static byte _maskOtpBitsRegister2;
+        private byte _maskOtpBitsRegister2;
 
         public bool Optional { get { return true; } }
         public string Name { get { return "Clear Status Registers 1-3"; } }

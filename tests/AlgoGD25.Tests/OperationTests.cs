@@ -221,5 +221,19 @@ namespace AlgoGD25.Tests
 
             Assert.Equal(statusRegister3, part.StatusRegister3);
         }
+
+        [Fact]
+        public void StatusRegisterClearComparesRegister2UnderItsOwnOtpMaskWhenAnotherClearIsBuiltLater()
+        {
+            SimulatedFlashPart part = Jobs.Part("AlgoGd25R");
+            part.StatusRegister2 = 0x08;
+            var (r, api) = Setup("AlgoGd25R", part);
+            new AlgoGd25RClearStatusRegister3Bytes(api, r.Parameters, maskOtpBitsRegister2: 0xFF);
+            r.PreRegionOperations[3].Run();
+
+            var (b512, _) = Setup("AlgoGd25B512ME", part);
+            new AlgoGd25BClearStatusRegister2Bytes(api, b512.Parameters);
+            b512.PreRegionOperations[4].Run();
+        }
     }
 }
