@@ -87,6 +87,10 @@ namespace AlgoGD25
             // Reads one byte of Status Register 2. Its lock bits are compared against the security
             // registers the job intends to program.
             spiApiResponse spiResult = _apiV04.ReadDataFifo(queryStatusBitSettings, 0, 1, 1, out var statusBits);
+            if (spiResult.Fail)
+            {
+                throw new ViperException(ErrorCodes.ReadDataFail, string.Format(" Failed to read Status Register 2 - Status: {0:X}  ", spiResult.ResponseValue));
+            }
 
             //DqB or Q15 is the Security Register Protection Bit; Allows up to 3 security registers
             

@@ -102,6 +102,10 @@ namespace AlgoGD25
             //Verify Status Register-1
             cmd = new SQspiCommandParameters("Read Status Register 1", 0x05, 1, 1, 1, 0, 0, 0); //Each request must have an OP-size associated with it, even if reading.
             spiResult = _apiV04.ReadDataFifo(cmd, 0, 1, 1, out var spiReceiveData);
+            if (spiResult.Fail)
+            {
+                throw new ViperException(ErrorCodes.Timeout, string.Format(" Failed to read Status Register 1 - Status: {0:X}  ", spiResult.ResponseValue));
+            }
             if (_clearValue1 != (spiReceiveData[0] & _parms.Gd25StatusRegisterMask[0]))
             {
                 throw new ViperException(ErrorCodes.Timeout, string.Format(
@@ -113,6 +117,10 @@ namespace AlgoGD25
             // Verify Status Register-2
             cmd = new SQspiCommandParameters("Read Status Register 2", 0x35, 1, 1, 1, 0, 0, 0); //Each request must have an OP-size associated with it, even if reading.
             spiResult = _apiV04.ReadDataFifo(cmd, 0, 1, 1, out spiReceiveData);
+            if (spiResult.Fail)
+            {
+                throw new ViperException(ErrorCodes.Timeout, string.Format(" Failed to read Status Register 2 - Status: {0:X}  ", spiResult.ResponseValue));
+            }
             // The cast to byte keeps the comparison 8-bit. The error message reports the unmasked
             // read, so it can differ from the compared value in masked bits.
             var receivedValue = (byte) (spiReceiveData[0] & _maskOtpBitsRegister2 & _parms.Gd25StatusRegisterMask[1]);
@@ -136,6 +144,10 @@ namespace AlgoGD25
             // Verify Status Register-3
             cmd = new SQspiCommandParameters("Read Status Register 3", 0x15, 1, 1, 1, 0, 0, 0); //Each request must have an OP-size associated with it, even if reading.
             spiResult = _apiV04.ReadDataFifo(cmd, 0, 1, 1, out spiReceiveData);
+            if (spiResult.Fail)
+            {
+                throw new ViperException(ErrorCodes.Timeout, string.Format(" Failed to read Status Register 3 - Status: {0:X}  ", spiResult.ResponseValue));
+            }
 
             if (_clearValue3 != (spiReceiveData[0] & _parms.Gd25StatusRegisterMask[2]))
             {

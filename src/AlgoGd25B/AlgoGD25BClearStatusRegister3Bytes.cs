@@ -107,14 +107,17 @@ namespace AlgoGD25.AlgoGd25B
                                               0x05, 1, 1,
                                               1, 0, 0, 0);
 
-            // The read response is not checked here; a failed read surfaces only through the
-            // comparison that follows.
-            _apiV04.ReadDataFifo(
+            spiApiResponse responseRsr = _apiV04.ReadDataFifo(
                 ccSR,           // SSpiCommandParameters serial command structure
                 0,              // Tag / Mem Field
                 1,           // buffer Length Bytes
                 1,              // Buffer Count
                 out byte[] readBuffer);
+            if (responseRsr.Fail)
+            {
+                throw new ViperException(ErrorCodes.SPI_FLASH_WRITE_REGISTER_FAILURE,
+                    $" Failed to read Status Register 1 - Status:0x{responseRsr.ResponseValue:X8} - {responseRsr.ResponseString}  ");
+            }
 
 
             // The comparison holds only if each clear value has no bits outside its settings mask,
@@ -130,12 +133,17 @@ namespace AlgoGD25.AlgoGd25B
                 0x35, 1, 1,
                 1, 0, 0, 0);
 
-            _apiV04.ReadDataFifo(
+            responseRsr = _apiV04.ReadDataFifo(
                 ccSR,           // SSpiCommandParameters serial command structure
                 0,              // Tag / Mem Field
                 1,           // buffer Length Bytes
                 1,              // Buffer Count
                 out readBuffer);
+            if (responseRsr.Fail)
+            {
+                throw new ViperException(ErrorCodes.SPI_FLASH_WRITE_REGISTER_FAILURE,
+                    $" Failed to read Status Register 2 - Status:0x{responseRsr.ResponseValue:X8} - {responseRsr.ResponseString}  ");
+            }
 
             // Only register 2 applies the OTP mask as well, so bits masked off there never cause a
             // failure.
@@ -150,12 +158,17 @@ namespace AlgoGD25.AlgoGd25B
                 0x15, 1, 1,
                 1, 0, 0, 0);
 
-            _apiV04.ReadDataFifo(
+            responseRsr = _apiV04.ReadDataFifo(
                 ccSR,           // SSpiCommandParameters serial command structure
                 0,              // Tag / Mem Field
                 1,           // buffer Length Bytes
                 1,              // Buffer Count
                 out readBuffer);
+            if (responseRsr.Fail)
+            {
+                throw new ViperException(ErrorCodes.SPI_FLASH_WRITE_REGISTER_FAILURE,
+                    $" Failed to read Status Register 3 - Status:0x{responseRsr.ResponseValue:X8} - {responseRsr.ResponseString}  ");
+            }
 
             // This check needs Gd25StatusRegisterMask to hold at least three entries; with fewer,
             // the index throws before any comparison.

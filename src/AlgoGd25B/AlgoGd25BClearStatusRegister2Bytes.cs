@@ -113,14 +113,17 @@ namespace AlgoGD25.AlgoGd25B
                                               0x05, 1, 1,
                                               1, 0, 0, 0);
 
-            // The response from this read is not checked, so a failed read shows up only as a
-            // value mismatch below.
-            _apiV04.ReadDataFifo(
+            spiApiResponse apiResponseRsr = _apiV04.ReadDataFifo(
                 ccSR,           // SSpiCommandParameters serial command structure
                 0,              // Tag / Mem Field
                 1,           // buffer Length Bytes
                 1,              // Buffer Count
                 out readBuffer);
+            if (apiResponseRsr.Fail)
+            {
+                throw new ViperException(ErrorCodes.SPI_FLASH_WRITE_REGISTER_FAILURE,
+                    $" Failed to read Status Register 1 - Status:0x{apiResponseRsr.ResponseValue:X8} - {apiResponseRsr.ResponseString}  ");
+            }
 
 
             // Only bits set in the settings mask are compared, so a clear value with a bit outside
@@ -137,12 +140,17 @@ namespace AlgoGD25.AlgoGd25B
                 0x35, 1, 1,
                 1, 0, 0, 0);
 
-            _apiV04.ReadDataFifo(
+            apiResponseRsr = _apiV04.ReadDataFifo(
                 ccSR,           // SSpiCommandParameters serial command structure
                 0,              // Tag / Mem Field
                 1,           // buffer Length Bytes
                 1,              // Buffer Count
                 out readBuffer);
+            if (apiResponseRsr.Fail)
+            {
+                throw new ViperException(ErrorCodes.SPI_FLASH_WRITE_REGISTER_FAILURE,
+                    $" Failed to read Status Register 2 - Status:0x{apiResponseRsr.ResponseValue:X8} - {apiResponseRsr.ResponseString}  ");
+            }
 
             // Register 2 is also ANDed with the OTP mask, so bits cleared there are ignored in the
             // check. With the default 0xFF, only the settings mask applies.

@@ -112,18 +112,21 @@ namespace AlgoGD25.AlgoGd25B
             }
 
             // Status register 2 is read once before any erase. A set bit means that security
-            // register is skipped, since the code never erases one whose bit is set. The response
-            // from this read is not checked.
+            // register is skipped, since the code never erases one whose bit is set.
             SQspiCommandParameters ccSR = new SQspiCommandParameters("Read Status Register 2",
                             0x35, 1, 1,
                             1, 0, 0, 0);
 
-            _apiV04.ReadDataFifo(
+            spiApiResponse readResponse = _apiV04.ReadDataFifo(
                 ccSR,           // SSpiCommandParameters serial command structure
                 0,              // Tag / Mem Field
                 1,           // buffer Length Bytes
                 1,              // Buffer Count
                 out byte[] readBuffer);
+            if (readResponse.Fail)
+            {
+                throw new ViperException(ErrorCodes.COMMAND_FAILED, $" {readResponse.ResponseString} reading Status Register 2 ");
+            }
 
             byte regSetMask = 0x08;
 

@@ -383,6 +383,11 @@ namespace AlgoGD25.AlgoGd25B512ME
             for (int i = 0; i < _parms.Gd25ConfigRegisterDefault.Length; i++)
             {
                 response = _apiV04.ReadDataFifo(command, wrVolRegAddress, 1, 1, out byte[] readValue);
+                if (response.Fail)
+                {
+                    throw new ViperException(ErrorCodes.ReadFailure,
+                        "Read Volatile Configuration Register Error - Response: " + response.ResponseString);
+                }
                 // OR-ing _otpBits into both sides forces those bits to 1, so they can never cause
                 // a mismatch. The constructor's all-zero default leaves every masked bit compared.
                 byte expected = (byte)((_parms.Gd25ConfigRegisterDefault[i] & _parms.Gd25ConfigRegisterMask[i]) |

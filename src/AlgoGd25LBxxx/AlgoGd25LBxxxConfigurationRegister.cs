@@ -494,6 +494,10 @@ namespace AlgoGD25.AlgoGd25LBxxx
             for (int Idx = 0; Idx < _parms.Gd25ConfigRegisterDefault.Length; Idx++)
             {
                 response = _apiV04.ReadDataFifo(command, (uint)volOtpAddress, 1, 1, out byte[] bufferRecv);
+                if (response.Fail)
+                {
+                    throw new ViperException(ErrorCodes.ReadDataFail, "Read Volatile Configuration Register Error - Response: " + response.ResponseString);
+                }
 
                 // Example: read 0x12, mask 0xF0, otp bit 0x01 gives (0x10 | 0x01) = 0x11, checked
                 // against the masked default ORed with the same bit.

@@ -100,9 +100,9 @@ namespace AlgoGD25.AlgoGd25LBxxx
                     8                                 // channelPostAddressBytes
                 );
 
-                // The response is not checked, so if the read fails the buffer may not hold real
-                // data.
-                _apiV04.ReadDataFifo(readCommand, 2, 1, 1, out byte[] buffer);
+                var readResponse = _apiV04.ReadDataFifo(readCommand, 2, 1, 1, out byte[] buffer);
+                if (readResponse.Fail)
+                    throw new ViperException(ErrorCodes.EraseFail, $"{readResponse.ResponseString} reading Configuration Register Byte 2");
                 Logger.Info($"Configuration Register Byte 2: 0x{buffer[0]:X2}");
 
                 // Bit 0 of configuration byte 2 clear means the security registers are unlocked

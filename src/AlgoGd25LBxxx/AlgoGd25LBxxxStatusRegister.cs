@@ -92,6 +92,10 @@ namespace AlgoGD25.AlgoGd25LBxxx
 
                 case JobOperation.ReadMaster:
                     var readResult = _api.ReadSpecialData((byte)SpecialData.StatusRegister, 1, 10, 0);
+                    if (readResult.Fail)
+                    {
+                        throw new ViperException(ErrorCodes.ReadDataFail, $" Failed to read Status Register - Status:0x{readResult.ResponseValue:X8} - {readResult.ResponseString}  ");
+                    }
 
                     Logger.Info(_api.CreateStringFromBuffer("Read - Status Register: ", readResult.ResponseData));
                     // The value read replaces the user's setting, so it can be passed on to later

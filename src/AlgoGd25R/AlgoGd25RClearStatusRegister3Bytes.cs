@@ -91,6 +91,11 @@ namespace AlgoGD25.AlgoGd25R
             byte[] statusRegDataBuffer;
             // Write-Data parameter is dummy, since its Load Bytes to be written to Fifo (not used for reading data)
             var responseRead = _apiV04.ReadDataFifo(commandParameterRead, 0x00, 1, 1, out statusRegDataBuffer);
+            if (responseRead.Fail)
+            {
+                throw new Viper(AlgoFoundation.ErrorCodes.ErrorOnDeviceResponse,
+                    string.Format(" Failed to read Status Register 1 - Status: {0:X}  ", responseRead.ResponseValue));
+            }
 
             // Only bits set in the SR1 mask are compared. A clear value with bits outside the mask
             // can never match and will always throw.
@@ -137,6 +142,11 @@ namespace AlgoGD25.AlgoGd25R
             // Write-Data parameter is dummy, since its Load Bytes to be written to Fifo (not used for reading data)
 
             responseRead = _apiV04.ReadDataFifo(commandParameterRead, 0x00, 1, 1, out statusRegDataBuffer);
+            if (responseRead.Fail)
+            {
+                throw new Viper(AlgoFoundation.ErrorCodes.ErrorOnDeviceResponse,
+                    string.Format(" Failed to read Status Register 2 - Status: {0:X}  ", responseRead.ResponseValue));
+            }
 
             // SR2 is masked twice, by the OTP mask and by the register mask. With 0xC7 and 0x7A
             // the compared bits are 0x42, so the lock bits 5 to 3 are ignored. The clear value
@@ -187,6 +197,11 @@ namespace AlgoGD25.AlgoGd25R
             // Write-Data parameter is dummy, since its Load Bytes to be written to Fifo (not used for reading data)
 
             responseRead = _apiV04.ReadDataFifo(commandParameterRead, 0x00, 1, 1, out statusRegDataBuffer);
+            if (responseRead.Fail)
+            {
+                throw new Viper(AlgoFoundation.ErrorCodes.ErrorOnDeviceResponse,
+                    string.Format(" Failed to read Status Register 3 - Status: {0:X}  ", responseRead.ResponseValue));
+            }
 
             // With the default SR3 mask of 0x60, only the DRV bits are compared. If the dummy
             // configuration bit is enabled, bit 0 is checked as well.

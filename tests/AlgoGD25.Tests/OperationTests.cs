@@ -235,5 +235,46 @@ namespace AlgoGD25.Tests
             new AlgoGd25BClearStatusRegister2Bytes(api, b512.Parameters);
             b512.PreRegionOperations[4].Run();
         }
+
+        /// <summary>The API over a part whose reads all fail.</summary>
+        private class FailingReads : IAlgoFpgaV04
+        {
+            private readonly AlgoFpgaApiv04 _api;
+
+            public FailingReads(SimulatedFlashPart part) => _api = new AlgoFpgaApiv04(part);
+
+            public spiApiResponse ReadDataFifo(SQspiCommandParameters command, uint address, uint lengthBytes, uint count, out byte[] data)
+            {
+                data = new byte[count];
+                return new spiApiResponse { Fail = true, ResponseString = "No response" };
+            }
+
+            public spiApiResponse WriteCmdFifoData(SQspiCommandParameters command, uint address, byte[] data, bool writeEnable, bool waitReady) =>
+                _api.WriteCmdFifoData(command, address, data, writeEnable, waitReady);
+            public spiApiResponse WriteCmdFifoData(SQspiCommandParameters command, uint address, byte[] data) => _api.WriteCmdFifoData(command, address, data);
+            public spiApiResponse EraseDevice(SQspiCommandParameters command, uint count, uint size, uint address, uint sectorLength) =>
+                _api.EraseDevice(command, count, size, address, sectorLength);
+            public spiApiResponse EndVerifyData(uint timeoutMs) => _api.EndVerifyData(timeoutMs);
+            public void ResetCommandInterface() => _api.ResetCommandInterface();
+            public spiApiResponse WriteRegister(SQspiCommandParameters command, byte value, uint count) => _api.WriteRegister(command, value, count);
+            public spiApiResponse ReadSpecialData(byte dataType, uint count, uint timeoutMs, uint address) => _api.ReadSpecialData(dataType, count, timeoutMs, address);
+            public string CreateStringFromBuffer(string prefix, byte[] buffer) => _api.CreateStringFromBuffer(prefix, buffer);
+        }
+
+        [Fact]
+        public void StatusRegisterChecksStopWhenTheReadFails()
+        {
+            SimulatedFlashPart part = Jobs.Part("AlgoGd25UF");
+            var (driver, _) = Setup("AlgoGd25UF", part);
+            var api = new FailingReads(part);
+            driver.OtpDataFlags = 0x08;
+
+            Assert.Equal(ErrorCodes.ReadDataFail,
+                Assert.Throws<ViperException>(new AlgoGd25CheckSecurityRegisterProtection(api, driver.Parameters).Run).ErrorCode);
+            Assert.Contains("Failed to read Status Register 1",
+                Assert.Throws<ViperException>(new AlgoGd25ClearStatusRegister3BytesTypeB(api, driver.Parameters).Run).Message);
+            Assert.Contains("Failed to read Status Register 1",
+                Assert.Throws<ViperException>(new AlgoGd25RClearStatusRegister3Bytes(api, driver.Parameters).Run).Message);
+        }
     }
 }
