@@ -265,12 +265,13 @@ namespace AlgoGD25.AlgoGd25B512ME
                                 "Read Configuration Register Error - Response: " + apiResponse.ResponseString);
                         }
 
-                        // The bytes read here are only logged and never compared.
+                        // The bytes read here are logged and take the place of the selections.
                         Logger.Info($"Non-Volatile Configuration Register at 0x{readNvRegAddress:X8}: 0x{readValue[0]:X2}");
+                        _configSettings[i] = readValue[0];
 
                         readNvRegAddress++;
                     }
-                    // The six stored bytes are the user selections with the OTP byte left out, in
+                    // The six stored bytes are the master's bytes with the OTP byte left out, in
                     // the same order VerifyConfigRegister stores them.
                     _parms.Gd25ConfigRegisterAfterProgramming[0] = _configSettings[0];
                     _parms.Gd25ConfigRegisterAfterProgramming[1] = _configSettings[2];

@@ -92,6 +92,21 @@ namespace AlgoGD25.Tests
             }
         }
 
+        [Fact]
+        public void B512MEReadFlowReportsTheConfigurationReadFromThePart()
+        {
+            DriverCase driver = Jobs.Cases["AlgoGd25B512ME"];
+            SimulatedFlashPart part = Jobs.Part(driver.Name);
+            List<MemoryRange> ranges = Jobs.Data(driver);
+            var settings = new Dictionary<string, string> { ["DummyCycleConfig"] = "0x0A" };
+            Assert.True(Jobs.Run(driver.Name, part, driver.Program, 0, 4, ranges, settings).Passed);
+
+            JobResult read = Jobs.Run(driver.Name, part, driver.Second, 0, 0, ranges);
+
+            Assert.True(read.Passed, string.Join("\n", read.Steps));
+            Assert.Contains("\"BcrRegisterAfterProgramming\":\"0A ", read.DeviceInfo);
+        }
+
         [Theory]
         [MemberData(nameof(Jobs.All), MemberType = typeof(Jobs))]
         public void ValidationRejectsARegisterValueOutsideTheUsableMaskBeforeAnythingRuns(string name)
