@@ -187,6 +187,7 @@ namespace AlgoGD25.Tests
             register.Run();
             Assert.Equal(0x40, register.StatusReg3);
         }
+
         [Fact]
         public void XQxxEFourByteProtectionCheckTestsTheLockBitOfTheThirdSecurityRegister()
         {
